@@ -172,8 +172,8 @@ public sealed class ClaudeConfigurationService
         // configured.
         var isDesktopConfigured = IsDesktopPolicyConfigured(state.BaseUrl)
             || IsDesktopLocalConfigured(state.BaseUrl);
-        // The tool and the editor extension must both match. IsIdeSettingsConfigured returns false
-        // whenever the editor settings directory is missing, so this result is false then as well.
+        // The tool and the editor extension must both match. Without an editor settings directory
+        // there is nothing of the editor to check, so the tool alone decides.
         var isCodeConfigured = IsClaudeSettingsConfigured(state.BaseUrl)
             && IsIdeSettingsConfigured(state.BaseUrl);
         // && binds tighter than ||, so this reads as: profile flag OR (both policy DWORDs equal
@@ -329,10 +329,12 @@ public sealed class ClaudeConfigurationService
 
     private void RollBackFailedApply(PersistedState state, string? currentKey)
     {
-        // Unlike RestoreLegacyDesktopState, this call is not guarded, so with no environment
-        // records it reaches RemoveLegacyDesktopEnvironment with state.BaseUrl. If the failure
-        // came after that field was assigned, this is already the new URL.
-        TryRollback(() => RestoreDesktopEnvironment(state, state.BaseUrl));
+        // Guarded like RestoreLegacyDesktopState: with no environment records this apply wrote no
+        // variable, so the user's own connection variables are left alone.
+        if (state.PreviousEnvironmentValues.Count > 0 || state.ManagedEnvironmentValues.Count > 0)
+        {
+            TryRollback(() => RestoreDesktopEnvironment(state, state.BaseUrl));
+        }
         TryRollback(() => RestoreDesktopConfiguration(state));
         TryRollback(() => RestoreDesktopLocalConfiguration(state));
         TryRollback(() => RestoreClaudeCodeConfiguration(state, currentKey));
@@ -391,13 +393,14 @@ public sealed class ClaudeConfigurationService
 
     /// <summary>
     /// Matches what UpdateIdeSettings writes: the same base URL, a non-blank auth token, and no API
-    /// key entry or a blank one. A missing settings directory counts as not configured.
+    /// key entry or a blank one. A missing settings directory counts as configured, since
+    /// UpdateIdeSettings skips the editor then.
     /// </summary>
     private bool IsIdeSettingsConfigured(string expectedBaseUrl)
     {
         if (!Directory.Exists(Path.GetDirectoryName(_paths.VsCodeSettings)))
         {
-            return false;
+            return true;
         }
 
         try
