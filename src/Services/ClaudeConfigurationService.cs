@@ -1858,10 +1858,10 @@ public sealed class ClaudeConfigurationService
 
     private static string SanitizeFileName(string path)
     {
-        // Uses only the file name and replaces characters invalid in file names with '_'.
-        // Same-named files in different folders share a prefix and are told apart only by the
-        // timestamp.
-        return string.Concat(Path.GetFileName(path)
+        // Uses the whole path and replaces characters invalid in file names with '_', so
+        // same-named files in different folders, such as the tool's and the editor's
+        // settings.json, never share a backup name.
+        return string.Concat(path
             .Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch));
     }
 
