@@ -35,4 +35,99 @@ public sealed class RuleTests
         Assert.Equal(Sandbox.Url, sandbox.Environment.Get("ANTHROPIC_BASE_URL"));
         Assert.Equal("the-user-token", sandbox.Environment.Get("ANTHROPIC_AUTH_TOKEN"));
     }
+
+    [Theory]
+    [InlineData("A: 1\nx-api-key: old", "A: 1|B: 2|x-api-key: old")]
+    [InlineData(null, "A: 1|B: 2")]
+    public async Task DeactivateTouchesOnlyTheManagedKeyLineOfTheCustomHeaders(string? previous, string expected)
+    {
+        using var sandbox = new Sandbox();
+        var state = sandbox.Service.LoadState();
+        state.Activated = true;
+        state.BaseUrl = Sandbox.Url;
+        state.PreviousEnvironmentValues["ANTHROPIC_BASE_URL"] = null;
+        state.PreviousEnvironmentValues["ANTHROPIC_CUSTOM_HEADERS"] = previous;
+        state.ManagedEnvironmentValues["ANTHROPIC_BASE_URL"] = Sandbox.Url;
+        state.ManagedEnvironmentValues["ANTHROPIC_CUSTOM_HEADERS"] = "A: 1\nx-api-key: " + Sandbox.Key;
+        sandbox.States.Save(state);
+        sandbox.Environment.Set("ANTHROPIC_BASE_URL", Sandbox.Url);
+        sandbox.Environment.Set("ANTHROPIC_CUSTOM_HEADERS", "A: 1\r\nX-Api-Key:  " + Sandbox.Key + "\r\nB: 2");
+        Assert.Equal(Sandbox.Key, sandbox.Service.Inspect().ApiKey);
+
+        await sandbox.Service.DeactivateAsync();
+
+        Assert.Null(sandbox.Environment.Get("ANTHROPIC_BASE_URL"));
+        Assert.Equal(
+            expected.Replace("|", Environment.NewLine),
+            sandbox.Environment.Get("ANTHROPIC_CUSTOM_HEADERS"));
+    }
+
+    [Theory]
+    [InlineData("claude-opus-4-8", null)]
+    [InlineData("mine", "mine")]
+    public async Task AChosenModelIsWrittenAndRemovedOnlyWhileUnchanged(string modelAfterEdit, string? modelAfterDeactivate)
+    {
+        using var sandbox = new Sandbox();
+        var settingsPath = sandbox.Paths.ClaudeSettings;
+        Sandbox.Write(settingsPath, "{\"theme\":\"dark\"}");
+        var configuration = Sandbox.Configuration(desktop: false);
+        configuration.DefaultModel = " claude-opus-4-8 ";
+        await sandbox.Service.ApplyAsync(configuration);
+        var settings = Sandbox.Json(settingsPath);
+        Assert.Equal("claude-opus-4-8", (string?)settings["model"]);
+        settings["theme"] = "light";
+        settings["model"] = modelAfterEdit;
+        Sandbox.Write(settingsPath, settings.ToJsonString());
+
+        await sandbox.Service.DeactivateAsync();
+
+        settings = Sandbox.Json(settingsPath);
+        Assert.Equal("light", (string?)settings["theme"]);
+        Assert.Equal(modelAfterDeactivate, (string?)settings["model"]);
+    }
+
+    [Fact]
+    public async Task FolderAccessIsWrittenOnlyWithFoldersThatExist()
+    {
+        using var sandbox = new Sandbox();
+        var folder = Directory.CreateDirectory(Path.Combine(sandbox.Root, "work")).FullName;
+        var missing = Path.Combine(sandbox.Root, "missing");
+        var configuration = Sandbox.Configuration(cli: false);
+        configuration.FolderAccessEnabled = true;
+        configuration.WorkspaceFolders = [folder, folder, missing];
+
+        await sandbox.Service.ApplyAsync(configuration);
+
+        var folders = Sandbox.Json(sandbox.Paths.DesktopLocalProfilePath)["allowedWorkspaceFolders"]!.AsArray();
+        Assert.Equal([folder], folders.Select(item => (string?)item));
+        Assert.True(sandbox.Service.Inspect().FolderAccessEnabled);
+
+        configuration.WorkspaceFolders = [missing];
+        await sandbox.Service.ApplyAsync(configuration);
+
+        Assert.Null(Sandbox.Json(sandbox.Paths.DesktopLocalProfilePath)["allowedWorkspaceFolders"]);
+        Assert.False(sandbox.Service.Inspect().FolderAccessEnabled);
+    }
+
+    [Fact]
+    public async Task APolicyStoreThatRefusesWritesDoesNotStopDeactivation()
+    {
+        using var sandbox = new Sandbox();
+        await sandbox.Service.ApplyAsync(Sandbox.Configuration(cli: false));
+        var state = sandbox.Service.LoadState();
+        state.PreviousPolicyValues["isLocalDevMcpEnabled"] = null;
+        state.ManagedPolicyStringValues["inferenceProvider"] = "gateway";
+        state.CapturedAllowedWorkspaceFolders = true;
+        sandbox.States.Save(state);
+        sandbox.Policies.SetString("inferenceProvider", "gateway");
+        sandbox.Policies.RefuseWrites = true;
+
+        await sandbox.Service.DeactivateAsync();
+
+        Assert.False(File.Exists(sandbox.Paths.DesktopLocalProfilePath));
+        state = sandbox.Service.LoadState();
+        Assert.False(state.Activated);
+        Assert.Empty(state.PreviousPolicyValues);
+        Assert.Equal("gateway", sandbox.Policies.GetString("inferenceProvider"));
+    }
 }
