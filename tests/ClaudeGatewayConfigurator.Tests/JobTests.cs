@@ -36,9 +36,7 @@ public sealed class JobTests
     {
         using var sandbox = new Sandbox();
         var paths = sandbox.Paths;
-        Sandbox.Write(paths.DesktopLocalMetadataPath, UserMetadata);
-        Sandbox.Write(paths.ClaudeSettings, UserSettings);
-        Sandbox.Write(paths.VsCodeSettings, UserEditorSettings);
+        WriteUserFiles(sandbox);
 
         await sandbox.Service.ApplyAsync(Sandbox.Configuration());
 
@@ -91,8 +89,7 @@ public sealed class JobTests
     {
         using var sandbox = new Sandbox();
         var paths = sandbox.Paths;
-        Sandbox.Write(paths.DesktopLocalMetadataPath, UserMetadata);
-        Sandbox.Write(paths.ClaudeSettings, UserSettings);
+        WriteUserFiles(sandbox);
         await sandbox.Service.ApplyAsync(Sandbox.Configuration());
         var firstBackup = sandbox.Service.LoadState().ManagedFiles[paths.ClaudeSettings].OriginalBackupPath;
 
@@ -115,9 +112,8 @@ public sealed class JobTests
     {
         using var sandbox = new Sandbox();
         var paths = sandbox.Paths;
-        Sandbox.Write(paths.DesktopLocalMetadataPath, UserMetadata);
+        WriteUserFiles(sandbox);
         Sandbox.Write(paths.ClaudeSettings, "[1, 2]");
-        Sandbox.Write(paths.VsCodeSettings, UserEditorSettings);
 
         await Assert.ThrowsAsync<InvalidDataException>(() => sandbox.Service.ApplyAsync(Sandbox.Configuration()));
 
@@ -134,9 +130,7 @@ public sealed class JobTests
     {
         using var sandbox = new Sandbox();
         var paths = sandbox.Paths;
-        Sandbox.Write(paths.DesktopLocalMetadataPath, UserMetadata);
-        Sandbox.Write(paths.ClaudeSettings, UserSettings);
-        Sandbox.Write(paths.VsCodeSettings, UserEditorSettings);
+        WriteUserFiles(sandbox);
         await sandbox.Service.ApplyAsync(Sandbox.Configuration());
         var edited = Sandbox.Json(paths.ClaudeSettings);
         edited["theme"] = "light";
@@ -171,5 +165,12 @@ public sealed class JobTests
         Assert.Contains("401", wrongKey.Message);
         Assert.False(unreachable.Success);
         Assert.NotEmpty(unreachable.Message);
+    }
+
+    private static void WriteUserFiles(Sandbox sandbox)
+    {
+        Sandbox.Write(sandbox.Paths.DesktopLocalMetadataPath, UserMetadata);
+        Sandbox.Write(sandbox.Paths.ClaudeSettings, UserSettings);
+        Sandbox.Write(sandbox.Paths.VsCodeSettings, UserEditorSettings);
     }
 }
