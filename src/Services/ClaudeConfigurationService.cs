@@ -100,7 +100,7 @@ public sealed class ClaudeConfigurationService
     /// and as appliedId, and cleanup finds its own entry only by a case-insensitive comparison with
     /// this value, so changing it would leave entries written earlier behind.
     /// </summary>
-    private const string ManagedDesktopProfileId = "3d675f4e-750f-4d17-b54d-5c7a5e7a1007";
+    internal const string ManagedDesktopProfileId = "3d675f4e-750f-4d17-b54d-5c7a5e7a1007";
 
     /// <summary>
     /// Case-insensitive set of the four editor variable names this app owns: the three connection

@@ -20,7 +20,9 @@ public sealed class ConfigurationPaths
         VsCodeSettings = Path.Combine(roamingAppData, "Code", "User", "settings.json");
         ClaudeDesktopConfig = Path.Combine(roamingAppData, "Claude", "claude_desktop_config.json");
         DesktopLocalMetadataPath = Path.Combine(configLibrary, "_meta.json");
-        DesktopLocalProfilePath = Path.Combine(configLibrary, "3d675f4e-750f-4d17-b54d-5c7a5e7a1007.json");
+        DesktopLocalProfilePath = Path.Combine(
+            configLibrary,
+            ClaudeConfigurationService.ManagedDesktopProfileId + ".json");
         DesktopDeploymentConfigPath = Path.Combine(localAppData, "Claude", "claude_desktop_config.json");
     }
 
