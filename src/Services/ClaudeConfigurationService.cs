@@ -1773,7 +1773,17 @@ public sealed class ClaudeConfigurationService
         }
         else
         {
-            clean();
+            try
+            {
+                clean();
+            }
+            finally
+            {
+                // Also when clean throws, so a later apply records a fresh original.
+                state.ManagedFiles.Remove(path);
+            }
+
+            return;
         }
 
         // The record is removed in every case, so a second restore does nothing for this path.

@@ -36,6 +36,22 @@ public sealed class RuleTests
         Assert.Equal("the-user-token", sandbox.Environment.Get("ANTHROPIC_AUTH_TOKEN"));
     }
 
+    [Fact]
+    public async Task AFailedApplyKeepsNoRecordOfTheBrokenFileForALaterDeactivation()
+    {
+        using var sandbox = new Sandbox();
+        var settingsPath = sandbox.Paths.ClaudeSettings;
+        Sandbox.Write(settingsPath, "{ \"theme\": \"dark\", }x");
+        await Assert.ThrowsAsync<InvalidDataException>(
+            () => sandbox.Service.ApplyAsync(Sandbox.Configuration(desktop: false)));
+        Sandbox.Write(settingsPath, "{ \"theme\": \"dark\" }");
+        await sandbox.Service.ApplyAsync(Sandbox.Configuration(desktop: false));
+
+        await sandbox.Service.DeactivateAsync();
+
+        Assert.Equal("{ \"theme\": \"dark\" }", File.ReadAllText(settingsPath));
+    }
+
     [Theory]
     [InlineData("A: 1\nx-api-key: old", "A: 1|B: 2|x-api-key: old")]
     [InlineData(null, "A: 1|B: 2")]
