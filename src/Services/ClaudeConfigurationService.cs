@@ -1754,10 +1754,11 @@ public sealed class ClaudeConfigurationService
 
         // A matching hash means the file is untouched since it was last written, so it is replaced
         // by its original or deleted when it did not exist before. A missing file with no recorded
-        // hash matches as null equals null. Any other case goes through the key-by-key clean
-        // callback.
+        // hash matches as null equals null. Any other case, and a file that existed before whose
+        // original backup is gone, goes through the key-by-key clean callback.
         var currentHash = File.Exists(path) ? ComputeHash(path) : null;
-        if (string.Equals(currentHash, managed.ManagedSha256, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(currentHash, managed.ManagedSha256, StringComparison.OrdinalIgnoreCase)
+            && (!managed.ExistedBefore || File.Exists(managed.OriginalBackupPath)))
         {
             if (managed.ExistedBefore
                 && !string.IsNullOrWhiteSpace(managed.OriginalBackupPath)

@@ -1,7 +1,7 @@
 /*
  * The rules and error paths the jobs rest on: which connection counts as active, what a failed
- * apply may undo, the custom-header lines, the default model, the folder list and a policy store
- * that refuses writes.
+ * apply may undo, a lost original backup, the custom-header lines, the default model, the folder
+ * list and a policy store that refuses writes.
  */
 using Xunit;
 
@@ -50,6 +50,22 @@ public sealed class RuleTests
         await sandbox.Service.DeactivateAsync();
 
         Assert.Equal("{ \"theme\": \"dark\" }", File.ReadAllText(settingsPath));
+    }
+
+    [Fact]
+    public async Task DeactivateCleansAnUntouchedFileWhoseOriginalBackupIsGone()
+    {
+        using var sandbox = new Sandbox();
+        var settingsPath = sandbox.Paths.ClaudeSettings;
+        Sandbox.Write(settingsPath, "{\"theme\":\"dark\"}");
+        await sandbox.Service.ApplyAsync(Sandbox.Configuration(desktop: false));
+        Directory.Delete(sandbox.Paths.BackupRoot, recursive: true);
+
+        await sandbox.Service.DeactivateAsync();
+
+        var settings = Sandbox.Json(settingsPath);
+        Assert.Equal("dark", (string?)settings["theme"]);
+        Assert.Null(settings["env"]?["ANTHROPIC_BASE_URL"]);
     }
 
     [Theory]
