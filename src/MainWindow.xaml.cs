@@ -126,6 +126,10 @@ public partial class MainWindow : Window
             // The test runs after saving, so a failed test still leaves the settings applied and
             // is shown as a failure with an orange dot.
             var test = await _gateway.TestAsync(configuration.BaseUrl, configuration.ApiKey);
+            // Inspected again so the indicator and the button label come from the configuration
+            // just written, also when restarting the desktop app below throws.
+            UpdateConnectionVisual(_configuration.Inspect(), test.Success);
+            UpdateApplyButton();
             if (test.Success)
             {
                 if (configuration.ClaudeDesktopEnabled)
@@ -147,10 +151,6 @@ public partial class MainWindow : Window
             {
                 ShowStatus("Configuração salva, mas o teste falhou: " + test.Message, false);
             }
-            // Inspected again so the indicator and the button label come from the configuration
-            // just written.
-            UpdateConnectionVisual(_configuration.Inspect(), test.Success);
-            UpdateApplyButton();
         }
         catch (Exception exception)
         {
