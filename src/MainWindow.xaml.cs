@@ -55,10 +55,10 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        _configuration = new ClaudeGatewayConfigurator.Services.ClaudeConfigurationService(
-            ClaudeGatewayConfigurator.Services.ConfigurationPaths.CreateDefault(),
-            new ClaudeGatewayConfigurator.Services.WindowsUserEnvironment(),
-            new ClaudeGatewayConfigurator.Services.WindowsClaudePolicyStore());
+        _configuration = new ClaudeConfigurationService(
+            ConfigurationPaths.CreateDefault(),
+            new WindowsUserEnvironment(),
+            new WindowsClaudePolicyStore());
     }
 
     private void Window_Loaded(object sender, RoutedEventArgs e) => LoadCurrentState();
@@ -362,7 +362,7 @@ public partial class MainWindow : Window
 
     private void SetSelectedModel(string model)
     {
-        foreach (ComboBoxItem item in DefaultModelCombo.Items.OfType<ComboBoxItem>())
+        foreach (var item in DefaultModelCombo.Items.OfType<ComboBoxItem>())
         {
             // Tags are matched ignoring case; with no match the first item is selected, which in
             // the window's markup is "auto".
@@ -398,7 +398,7 @@ public partial class MainWindow : Window
             false => "#C77A32",
             _ => "#C09A3E"
         };
-        ConnectionDot.Fill = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString(color));
+        ConnectionDot.Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
         // The target label comes from the saved state, not the current toggles, so unsaved toggle
         // changes do not show here.
         var target = _state.ClaudeDesktopEnabled && _state.ClaudeCodeEnabled
@@ -417,7 +417,7 @@ public partial class MainWindow : Window
             _ => "Configurado"
         };
         // The badge turns to the success colour only after a passed test.
-        ConnectionBadge.Foreground = gatewayVerified == true ? (System.Windows.Media.Brush)FindResource("SuccessBrush") : (System.Windows.Media.Brush)FindResource("MutedBrush");
+        ConnectionBadge.Foreground = gatewayVerified == true ? (Brush)FindResource("SuccessBrush") : (Brush)FindResource("MutedBrush");
     }
 
     private void UpdateTargetAvailability()
@@ -467,14 +467,14 @@ public partial class MainWindow : Window
         // True is success green, false is warning, and null is the neutral in-progress look used
         // while busy.
         StatusPanel.Background = success == true
-            ? new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#EDF6F0"))
+            ? new SolidColorBrush((Color)ColorConverter.ConvertFromString("#EDF6F0"))
             : success == false
-                ? new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#FBEEE9"))
-                : new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString("#F0EEE9"));
+                ? new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FBEEE9"))
+                : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F0EEE9"));
         StatusText.Foreground = success == true
-            ? (System.Windows.Media.Brush)FindResource("SuccessBrush")
+            ? (Brush)FindResource("SuccessBrush")
             : success == false
-                ? (System.Windows.Media.Brush)FindResource("AccentBrush")
-                : (System.Windows.Media.Brush)FindResource("MutedBrush");
+                ? (Brush)FindResource("AccentBrush")
+                : (Brush)FindResource("MutedBrush");
     }
 }
