@@ -899,7 +899,7 @@ public sealed class ClaudeConfigurationService
                 item["id"]?.GetValue<string>(),
                 ManagedDesktopProfileId,
                 StringComparison.OrdinalIgnoreCase))
-            .Select(item => (JsonNode?)item.DeepClone())
+            .Select(item => item.DeepClone())
             .ToArray();
         var cleanEntries = new JsonNode?[nonManagedEntries.Length + 1];
         Array.Copy(nonManagedEntries, cleanEntries, nonManagedEntries.Length);
@@ -986,7 +986,7 @@ public sealed class ClaudeConfigurationService
                         item["id"]?.GetValue<string>(),
                         ManagedDesktopProfileId,
                         StringComparison.OrdinalIgnoreCase))
-                    .Select(item => (JsonNode?)item.DeepClone())
+                    .Select(item => item.DeepClone())
                     .ToArray());
         }
 
@@ -1355,7 +1355,7 @@ public sealed class ClaudeConfigurationService
         }
 
         var allowedFolders = state.FolderAccessEnabled && state.WorkspaceFolders.Count > 0
-            ? System.Text.Json.JsonSerializer.Serialize(state.WorkspaceFolders)
+            ? JsonSerializer.Serialize(state.WorkspaceFolders)
             : null;
         _policies.SetString("allowedWorkspaceFolders", allowedFolders);
     }
@@ -1538,7 +1538,7 @@ public sealed class ClaudeConfigurationService
         {
             var kept = variables.OfType<JsonObject>()
                 .Where(item => !IsManagedIdeEnvironmentValue(state, item))
-                .Select(item => (JsonNode?)item.DeepClone())
+                .Select(item => item.DeepClone())
                 .ToList();
             foreach (var (name, previous) in state.PreviousIdeEnvironmentValues)
             {
