@@ -24,7 +24,7 @@ public sealed class ClaudeConfigurationService
     /// start from through collection-expression spreads, so a name added here joins every one of
     /// them.
     /// </summary>
-    private static readonly string[] ManagedClaudeSettingEnvironmentNames =
+    private static readonly string[] ManagedConnectionEnvironmentNames =
     [
         "ANTHROPIC_BASE_URL",
         "ANTHROPIC_AUTH_TOKEN",
@@ -38,7 +38,7 @@ public sealed class ClaudeConfigurationService
     /// </summary>
     private static readonly string[] ManagedDesktopEnvironmentNames =
     [
-        .. ManagedClaudeSettingEnvironmentNames,
+        .. ManagedConnectionEnvironmentNames,
         "ANTHROPIC_CUSTOM_HEADERS"
     ];
 
@@ -59,7 +59,7 @@ public sealed class ClaudeConfigurationService
     /// </summary>
     private static readonly string[] ManagedClaudeSettingsEnvironmentNames =
     [
-        .. ManagedClaudeSettingEnvironmentNames,
+        .. ManagedConnectionEnvironmentNames,
         "CLAUDE_CODE_DISABLE_NONESSENTIAL_TRAFFIC",
         "CLAUDE_CODE_ENABLE_GATEWAY_MODEL_DISCOVERY",
         "CLAUDE_CODE_DISABLE_EXPERIMENTAL_BETAS",
@@ -108,7 +108,7 @@ public sealed class ClaudeConfigurationService
     /// appending its own, and the user's earlier values are captured for exactly these names.
     /// </summary>
     private static readonly HashSet<string> IdeEnvironmentNames = new(
-        ManagedClaudeSettingEnvironmentNames.Append("CLAUDE_CODE_ENABLE_GATEWAY_MODEL_DISCOVERY"),
+        ManagedConnectionEnvironmentNames.Append("CLAUDE_CODE_ENABLE_GATEWAY_MODEL_DISCOVERY"),
         StringComparer.OrdinalIgnoreCase);
 
     private readonly ConfigurationPaths _paths;
